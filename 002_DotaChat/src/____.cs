@@ -26,8 +26,10 @@ namespace DotaChat {
         public GsiServer(string token, int port) {
             Feed = new GsiFeed(token);
             listener = new TcpListener(IPAddress.Loopback, port);
-            // Exclusive use makes a second instance fail to bind instead of sharing the port.
-            listener.Server.ExclusiveAddressUse = true;
+            // Exclusive use makes a second instance fail to bind instead of sharing the port. Linux
+            // refuses a second listener by default, and there the option would also refuse a restart
+            // while the last connections linger in TIME_WAIT.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) listener.Server.ExclusiveAddressUse = true;
             // Backlog 4: connections are handled one at a time, so only a few need to queue.
             try { listener.Start(4); }
             catch (SocketException) { stop.Dispose(); throw new InvalidOperationException("درگاه اتصال اشغال است؛ نسخه‌های دیگر مترجم را ببندید و دوباره شروع کنید."); }
