@@ -82,6 +82,25 @@ namespace DotaChat {
             // wait for it.
             var cancellable = new GsiServer(token,0); using(var idle=new TcpClient()) { await idle.ConnectAsync(IPAddress.Loopback,cancellable.Port); await idle.GetStream().WriteAsync(new byte[]{0x50},0,1); await Task.Delay(30); var stopwatch=Stopwatch.StartNew(); cancellable.Dispose(); Assert(stopwatch.ElapsedMilliseconds < 1500, "Stop cancels an incomplete request promptly"); }
             log.Add("PASS GSI HTTP: loopback socket, fragmented UTF-8, response before translation, bad auth, size limit, restart and cancellation");
+            TestInstall(log);
+        }
+        static void TestInstall(List<string> log) {
+            // Install also saves source.json in the user's settings folder, so that file is put back afterwards.
+            string game = Path.Combine(Path.GetTempPath(), "dota-gsi-test-" + Guid.NewGuid().ToString("N")), saved = Path.Combine(SourceSettings.Folder, "source.json");
+            byte[] previous = File.Exists(saved) ? File.ReadAllBytes(saved) : null;
+            try {
+                Directory.CreateDirectory(Path.Combine(game, "game", "dota")); Directory.CreateDirectory(Path.Combine(game, "game", "bin", "win64")); File.WriteAllText(Path.Combine(game, "game", "bin", "win64", "dota2.exe"), "");
+                var settings = new SourceSettings { Mode = "gsi", GameFolder = game, Token = Guid.NewGuid().ToString("N") };
+                string cfg = settings.Install(), content = File.ReadAllText(cfg);
+                Assert(content.Contains("\"token\" \"" + settings.Token + "\"") && content.Contains("http://127.0.0.1:32147/gsi"), "Game config carries the token and port");
+                File.WriteAllText(cfg, "edited"); settings.Install();
+                string[] backups = Directory.GetFiles(Path.GetDirectoryName(cfg), "*.bak");
+                Assert(backups.Length == 1 && File.ReadAllText(backups[0]) == "edited" && File.ReadAllText(cfg) == content, "Changed config backed up before it is replaced");
+            } finally {
+                if (previous != null) File.WriteAllBytes(saved, previous); else File.Delete(saved);
+                Directory.Delete(game, true);
+            }
+            log.Add("PASS GSI setup: game config with token and port, backup of a changed config");
         }
         static async Task<string> Send(int port, string json, bool fragmented) {
             using (var client = new TcpClient()) {
