@@ -40,7 +40,7 @@ namespace DotaChat {
             pick.Click += delegate {
                 // The overlay is hidden so it does not cover the chat while the region is drawn.
                 overlay.SetSuppressed(true);
-                try { using (var picker = new RegionPicker()) if (picker.ShowDialog(this) == DialogResult.OK) { region = picker.SelectedRegion; status.Text = "محدودهٔ چت انتخاب شد: " + region.Width + "×" + region.Height; } }
+                try { using (var picker = new RegionPicker()) if (picker.ShowDialog(this) == DialogResult.OK) { region = picker.SelectedRegion; status.Text = "محدودهٔ چت انتخاب شد: \u200E" + region.Width + "×" + region.Height + "\u200E"; } }
                 finally { overlay.SetSuppressed(false); }
             };
             senders.SetBounds(25, 110, 250, 30); Controls.Add(senders);
