@@ -75,6 +75,8 @@ namespace DotaChat {
             // the port number comes from the first server after it bound to port 0.
             using (var restarted = new GsiServer(token, port)) {
                 Assert((await Send(port, Packet(token, "a", 3), false)).StartsWith("HTTP/1.1 200"), "Listener can restart on same port");
+                bool refused = false; try { new GsiServer(token, port).Dispose(); } catch (InvalidOperationException) { refused = true; }
+                Assert(refused, "A second listener on the same port is refused");
             }
 
             // A single byte starts a request that never completes; the 30 ms delay lets the server
