@@ -25,12 +25,12 @@ namespace Windows.Storage.Streams {
         public void Dispose() { Bytes.Dispose(); }
     }
     public sealed class DataWriter : IDisposable {
-        readonly InMemoryRandomAccessStream target; readonly MemoryStream pending = new MemoryStream();
+        readonly InMemoryRandomAccessStream target;
         public DataWriter(InMemoryRandomAccessStream stream) { target = stream; }
-        public void WriteBytes(byte[] value) { pending.Write(value, 0, value.Length); }
-        public Task<uint> StoreAsync() { uint count = (uint)pending.Length; pending.WriteTo(target.Bytes); pending.SetLength(0); return Task.FromResult(count); }
+        public void WriteBytes(byte[] value) { target.Bytes.Write(value, 0, value.Length); }
+        public Task<uint> StoreAsync() { return Task.FromResult((uint)target.Bytes.Length); }
         public Task<bool> FlushAsync() { return Task.FromResult(true); }
-        public void Dispose() { pending.Dispose(); }
+        public void Dispose() { }
     }
 }
 
