@@ -88,7 +88,11 @@ namespace DotaChat {
             var current = server;
             try {
                 current.Check(); status.Text = current.Feed.Status;
-                for (GsiMessage message; (message = current.Feed.Take()) != null;) overlay.Add(await translator.Translate(message.Text, token));
+                // The overlay holds one message, so all that one poll takes goes in as one, a line each.
+                var messages = new List<GsiMessage>(); var english = new List<string>();
+                for (GsiMessage message; (message = current.Feed.Take()) != null;) messages.Add(message);
+                foreach (var message in messages) english.Add(await translator.Translate(message.Text, token));
+                if (english.Count > 0) overlay.Add(string.Join("\n", english));
             } catch (OperationCanceledException) { } catch (Exception x) { Fail(x, token); }
         }
         // Each pass is a pair of captures about 150 ms apart: text stays still between them while
@@ -101,12 +105,15 @@ namespace DotaChat {
                     await Task.Delay(150, token);
                     List<string> lines;
                     using (var second = CaptureRegion()) using (var prepared = stability.Prepare(second)) lines = filter.NewLines(await reader.ReadChat(prepared, stability.TextMask));
+                    var shown = new List<string>();
                     foreach (string line in lines) {
                         // Only the message is translated; the sender's name stays as it was read.
                         int colon = line.IndexOf(':');
                         string english = await translator.Translate(MessageFilter.MessageBody(line), token);
-                        overlay.Add(colon > 0 ? line.Substring(0, colon).Trim() + ": " + english : english);
+                        shown.Add(colon > 0 ? line.Substring(0, colon).Trim() + ": " + english : english);
                     }
+                    // Every new line of the pass is shown together; the next pass replaces them.
+                    if (shown.Count > 0) overlay.Add(string.Join("\n", shown));
                 }
             } catch (OperationCanceledException) { } catch (Exception x) { Fail(x, token); }
         }
@@ -127,13 +134,43 @@ namespace DotaChat {
             check(overlay.HasDisplayedMessage, "message displayed"); check(overlay.ExpiryRunning, "expiry timer running");
             using (var image = overlay.Snapshot()) image.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-test.png"), System.Drawing.Imaging.ImageFormat.Png);
             var wait = new System.Windows.Forms.Timer { Interval = 8500 };
-            wait.Tick += delegate {
+            wait.Tick += async delegate {
                 wait.Dispose();
                 check(!overlay.HasDisplayedMessage, "message gone after eight seconds"); check(!overlay.ExpiryRunning, "expiry timer stopped");
+                await CheckPasses(check);
                 File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-test.txt"), report);
                 Close();
             };
             wait.Start();
+        }
+        // A screen pass and a poll of the direct feed that each bring two new lines must show both together.
+        async Task CheckPasses(Action<bool, string> check) {
+            using (var picture = new Bitmap(640, 110)) using (var g = Graphics.FromImage(picture)) using (var font = new Font("DejaVu Sans", 18))
+            using (var chat = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(Screen.PrimaryScreen.WorkingArea.Right - 660, Screen.PrimaryScreen.WorkingArea.Bottom - 130, 640, 110), BackgroundImage = picture, ShowInTaskbar = false }) {
+                g.Clear(Color.FromArgb(20, 24, 30)); g.DrawString("Петя: Помогите мне\nОля: Защищайте башню", font, Brushes.White, 10, 20);
+                chat.Show(); chat.Refresh(); region = chat.Bounds;
+                using (var reading = new CancellationTokenSource()) {
+                    ReadScreen(new Reader { IncludeSender = true }, reading.Token);
+                    for (int i = 0; i < 150 && !overlay.HasDisplayedMessage; i++) await Task.Delay(200);
+                    reading.Cancel();
+                }
+                check(Shows("Петя: Help me.\nОля: Defend the tower."), "screen reading: both new lines of a pass shown together");
+            }
+            const string chatEvent = "{\"event_type\":\"chat_message\",\"game_time\":1,\"player_id\":0,\"channel_type\":1,\"message\":";
+            using (server = new GsiServer(settings.Token, 0)) {
+                server.Feed.Accept("{\"auth\":{\"token\":\"" + settings.Token + "\"},\"provider\":{\"appid\":570},\"map\":{\"matchid\":\"ui-test\",\"game_time\":1},\"events\":[" + chatEvent + "\"Привет команда\"}," + chatEvent + "\"Спасибо\"}]}", DateTime.UtcNow);
+                Poll(CancellationToken.None); await Task.Delay(500);
+                check(Shows("Hello team.\nThanks."), "direct feed: both messages of a poll shown together");
+            }
+            server = null;
+        }
+        // The overlay shows text exactly when its picture matches the one it draws after being given that text.
+        bool Shows(string text) {
+            using (var shown = overlay.Snapshot()) {
+                overlay.Add(text);
+                using (var expected = overlay.Snapshot()) for (int y = 0; y < shown.Height; y++) for (int x = 0; x < shown.Width; x++) if (shown.GetPixel(x, y) != expected.GetPixel(x, y)) return false;
+            }
+            return true;
         }
     }
 }
