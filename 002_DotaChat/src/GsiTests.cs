@@ -11,8 +11,8 @@ using System.Web.Script.Serialization;
 namespace DotaChat {
     static class GsiTests {
         static void Assert(bool value, string description) { if (!value) throw new Exception("FAIL GSI: " + description); }
-        static Dictionary<string, object> Chat(string text, int time, int player) { return new Dictionary<string, object>{{"event_type","chat_message"},{"message",text},{"game_time",time},{"player_id",player},{"channel_type",1}}; }
-        static string Packet(string token, string match, int time, params object[] events) {
+        internal static Dictionary<string, object> Chat(string text, int time, int player) { return new Dictionary<string, object>{{"event_type","chat_message"},{"message",text},{"game_time",time},{"player_id",player},{"channel_type",1}}; }
+        internal static string Packet(string token, string match, int time, params object[] events) {
             return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { {"auth", new Dictionary<string, object>{{"token", token}}}, {"provider", new Dictionary<string, object>{{"appid", 570}}}, {"map", new Dictionary<string, object>{{"matchid", match}, {"game_time", time}}}, {"events", events} });
         }
 

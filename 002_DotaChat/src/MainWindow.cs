@@ -156,9 +156,8 @@ namespace DotaChat {
                 }
                 check(Shows("Петя: Help me.\nОля: Defend the tower."), "screen reading: both new lines of a pass shown together");
             }
-            const string chatEvent = "{\"event_type\":\"chat_message\",\"game_time\":1,\"player_id\":0,\"channel_type\":1,\"message\":";
             using (server = new GsiServer(settings.Token, 0)) {
-                server.Feed.Accept("{\"auth\":{\"token\":\"" + settings.Token + "\"},\"provider\":{\"appid\":570},\"map\":{\"matchid\":\"ui-test\",\"game_time\":1},\"events\":[" + chatEvent + "\"Привет команда\"}," + chatEvent + "\"Спасибо\"}]}", DateTime.UtcNow);
+                server.Feed.Accept(GsiTests.Packet(settings.Token, "ui-test", 1, GsiTests.Chat("Привет команда", 1, 0), GsiTests.Chat("Спасибо", 1, 1)), DateTime.UtcNow);
                 Poll(CancellationToken.None); await Task.Delay(500);
                 check(Shows("Hello team.\nThanks."), "direct feed: both messages of a poll shown together");
             }
