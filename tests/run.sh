@@ -11,7 +11,7 @@ passed=0 failed=0
 check() { if "${@:2}"; then passed=$((passed + 1)); echo "ok: $1"; else failed=$((failed + 1)); echo "FAILED: $1"; fi; }
 run() { timeout 300 xvfb-run -a mono "$@"; }
 
-rm -f "$app/self-test.txt" "$app/overlay-test.txt" "$app/image-test.txt"
+rm -f "$app/self-test.txt" "$app/overlay-test.txt" "$app/image-test.txt" "$app/gsi-setup-result.txt"
 # Given two mode flags, the launcher passes on only --self-test.
 DOTA_CHAT_TEST_IMAGE="$PWD/tests/chat.png" run 001_part/bin/Release/net48/Launcher.exe --ui-test --self-test; code=$?
 cat "$app/self-test.txt"
@@ -30,6 +30,12 @@ run "$app/DotaChatTranslator.exe" --image-test tests/chat.png; code=$?
 check "--image-test reads the Russian line" eval 'test "$code" = 0 && grep -q "$sample" "$app/image-test.txt"'
 run "$app/DotaChatTranslator.exe" --image-test tests/missing.png; code=$?
 check "--image-test on a missing file returns 1 with the error" eval 'test "$code" = 1 && grep -q Exception "$app/image-test.txt"'
+
+# An empty home holds neither Steam's key nor saved settings, so no game folder is found.
+home=$(mktemp -d)
+HOME="$home" XDG_DATA_HOME="$home" run "$app/DotaChatTranslator.exe" --setup-gsi; code=$?
+check "--setup-gsi without the game returns 1 with the reason" eval 'test "$code" = 1 && grep -q "dota 2 beta" "$app/gsi-setup-result.txt"'
+rm -rf "$home"
 
 echo "$passed passed, $failed failed"
 test "$failed" = 0

@@ -31,7 +31,7 @@ internal static class Program
         if (!args.Contains("--ui-test") && System.Diagnostics.Process.GetProcessesByName("DotaChatTranslator").Length > 1)
         { MessageBox.Show("ابتدا نسخهٔ قبلی مترجم را ببندید؛ اجرای چند نسخه هم\u200Cزمان به بازی فشار می\u200Cآورد.", "مترجم دوتا ۲"); return 0; }
         if (args.Contains("--setup-gsi"))
-        { var s = SourceSettings.Load(); s.Mode = "gsi"; System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gsi-setup-result.txt"), s.Install()); return 0; }
+        { var s = SourceSettings.Load(); s.Mode = "gsi"; string result; int code = 0; try { result = s.Install(); } catch (Exception x) { result = Ui.Error(x); code = 1; } System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gsi-setup-result.txt"), result); return code; }
         var window = new MainWindow();
         if (args.Contains("--ui-test")) {
             var timer = new System.Windows.Forms.Timer { Interval = 1500 };
