@@ -125,7 +125,8 @@ namespace DotaChat {
         protected override void OnFormClosed(FormClosedEventArgs e) { Stop(); overlay.Dispose(); translator.Dispose(); base.OnFormClosed(e); }
         /// <summary>
         /// For --ui-test: one message through the real overlay, checked while shown and after its
-        /// eight-second lifetime, then the window closes so the run ends by itself.
+        /// eight-second lifetime, and a copy button's label after two quick clicks; then the window
+        /// closes so the run ends by itself.
         /// </summary>
         internal void BeginOverlaySmoke() {
             var report = new List<string>();
@@ -133,9 +134,11 @@ namespace DotaChat {
             overlay.Add("Kitty-kitty, meow-meow. Kitty-kitty, me-me-meow.");
             check(overlay.HasDisplayedMessage, "message displayed"); check(overlay.ExpiryRunning, "expiry timer running");
             using (var image = overlay.Snapshot()) image.Save(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-test.png"), System.Drawing.Imaging.ImageFormat.Png);
+            var copy = Ui.Button("کپی دستور"); Ui.Copy("test", copy); Ui.Copy("test", copy);
             var wait = new System.Windows.Forms.Timer { Interval = 8500 };
             wait.Tick += async delegate {
                 wait.Dispose();
+                check(copy.Text == "کپی دستور", "copy button clicked twice gets its label back"); copy.Dispose();
                 check(!overlay.HasDisplayedMessage, "message gone after eight seconds"); check(!overlay.ExpiryRunning, "expiry timer stopped");
                 await CheckPasses(check);
                 File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-test.txt"), report);

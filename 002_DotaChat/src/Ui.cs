@@ -19,9 +19,10 @@ namespace DotaChat {
         public static Font Font(float size) { return new Font("Tahoma", size); }
         public static void Copy(string text, Control control) {
             Clipboard.SetText(text);
-            string original = control.Text; control.Text = "کپی شد";
+            // A click while "کپی شد" still shows keeps the label from before the first click.
+            string original = control.Tag as string ?? control.Text; control.Tag = original; control.Text = "کپی شد";
             var restore = new Timer { Interval = 1500 };
-            restore.Tick += delegate { restore.Dispose(); control.Text = original; };
+            restore.Tick += delegate { restore.Dispose(); control.Text = original; control.Tag = null; };
             restore.Start();
         }
         // The program's own exceptions already carry a message for the user; others get a prefix.
