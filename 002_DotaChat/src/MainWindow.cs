@@ -89,9 +89,8 @@ namespace DotaChat {
             try {
                 current.Check(); status.Text = current.Feed.Status;
                 // The overlay holds one message, so all that one poll takes goes in as one, a line each.
-                var messages = new List<GsiMessage>(); var english = new List<string>();
-                for (GsiMessage message; (message = current.Feed.Take()) != null;) messages.Add(message);
-                foreach (var message in messages) english.Add(await translator.Translate(message.Text, token));
+                var english = new List<string>();
+                for (GsiMessage message; (message = current.Feed.Take()) != null;) english.Add(await translator.Translate(message.Text, token));
                 if (english.Count > 0) overlay.Add(string.Join("\n", english));
             } catch (OperationCanceledException) { } catch (Exception x) { Fail(x, token); }
         }
