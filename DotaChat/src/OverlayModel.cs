@@ -122,9 +122,9 @@ namespace DotaChat {
             using (var bitmap = new Bitmap(1, 1)) using (var g = Graphics.FromImage(bitmap)) using (var font = MessageFont(14)) {
                 // The 90px allowance matches the chrome around TextArea: a 70px top and a 16px
                 // bottom margin, plus a little spare. The window only grows, capped at the
-                // working-area height minus 40 but never below 140.
+                // working-area height minus 40 but never below the minimum height.
                 int needed = (int)Math.Ceiling(Measure(g, text, font, TextArea.Width).Height) + 90;
-                if (needed > Height) Height = Math.Min(needed, Math.Max(140, work.Height - 40));
+                if (needed > Height) Height = Math.Min(needed, Math.Max(MinimumSize.Height, work.Height - 40));
             }
             // Growing downward can push the box off the work area, so it is moved up, and the top
             // edge wins if the box is still too tall.

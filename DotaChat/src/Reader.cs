@@ -107,8 +107,7 @@ namespace DotaChat
                 string name = owner != null ? owner.Text.Substring(0, owner.Text.IndexOf(':')) : colon > 0 ? line.Text.Substring(0, colon) : "";
                 captions.Add(name.Length > 0 ? name + ": " + body : body);
             }
-            string result = string.Join("\n", captions);
-            return result;
+            return string.Join("\n", captions);
         }
 
         internal static bool IsEnglishMisread(string russian, string english)
