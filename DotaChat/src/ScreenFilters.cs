@@ -33,7 +33,7 @@ var current=CopyPixels(image);
 bool stationaryBasis=previous!=null&&width==image.Width&&height==image.Height;
 width=image.Width;height=image.Height;
 var luma=new byte[current.Length];
-var glow=new byte[current.Length];
+var neutral=new byte[current.Length];
 for(int i=0;i<current.Length;i+=4){
 int mx=Math.Max(current[i],Math.Max(current[i+1],current[i+2]));
 // A channel may move by up to 22 and still count as stationary. Without a same-size previous
@@ -44,14 +44,14 @@ luma[i]=luma[i+1]=luma[i+2]=bright;
 luma[i+3]=255;
 int mn=Math.Min(current[i],Math.Min(current[i+1],current[i+2]));
 byte neutralBright=stationary&&mn>=200&&mx-mn<60?(byte)0:(byte)255;
-glow[i]=glow[i+1]=glow[i+2]=neutralBright;
-glow[i+3]=255;
+neutral[i]=neutral[i+1]=neutral[i+2]=neutralBright;
+neutral[i+3]=255;
 }
 previous=current;
 // The previous TextMask is disposed here, so callers must not keep a reference to it across calls.
 // The caller owns the returned bitmap.
 if(TextMask!=null)TextMask.Dispose();
-TextMask=ScaleMask(glow,width,height,3);
+TextMask=ScaleMask(neutral,width,height,3);
 using(var full=new Bitmap(width,height,PixelFormat.Format32bppArgb)){
 var fd=full.LockBits(bounds,ImageLockMode.WriteOnly,PixelFormat.Format32bppArgb);Marshal.Copy(luma,0,fd.Scan0,luma.Length);full.UnlockBits(fd);
 // The scale is capped at 2 and at the OCR engine's dimension limit. For example, an 800x300
