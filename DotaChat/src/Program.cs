@@ -36,7 +36,7 @@ internal static class Program
         if (args.Contains("--ui-test")) {
             var timer = new System.Windows.Forms.Timer { Interval = 1500 };
             // Stops first so the capture runs only once.
-            timer.Tick += (_, _) => { timer.Stop(); using var bmp = new System.Drawing.Bitmap(window.Width, window.Height); window.DrawToBitmap(bmp, new System.Drawing.Rectangle(System.Drawing.Point.Empty, window.Size)); bmp.Save(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui-test.png")); using var help = new DeveloperWindow(); help.Show(); help.Refresh(); Ui.Capture(help, "developer-test.png"); help.CaptureSupport(); help.Close(); using var ocr = new OcrHelpWindow(); ocr.Show(); ocr.Refresh(); ocr.CaptureTabs(); ocr.Close(); window.BeginOverlaySmoke(); timer.Dispose(); };
+            timer.Tick += (_, _) => { timer.Stop(); using var bmp = new Bitmap(window.Width, window.Height); window.DrawToBitmap(bmp, new Rectangle(Point.Empty, window.Size)); bmp.Save(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui-test.png")); using var help = new DeveloperWindow(); help.Show(); help.Refresh(); Ui.Capture(help, "developer-test.png"); help.CaptureSupport(); help.Close(); using var ocr = new OcrHelpWindow(); ocr.Show(); ocr.Refresh(); ocr.CaptureTabs(); ocr.Close(); window.BeginOverlaySmoke(); timer.Dispose(); };
             window.Shown += (_, _) => timer.Start();
         }
         Application.Run(window); return 0;
@@ -47,7 +47,7 @@ internal sealed class RegionPicker : Form
 {
     Point origin; Rectangle selection; bool dragging;
     public Rectangle SelectedRegion { get; private set; }
-    public RegionPicker() { FormBorderStyle = FormBorderStyle.None; Bounds = SystemInformation.VirtualScreen; BackColor = System.Drawing.Color.Black; Opacity = .4; TopMost = true; Cursor = Cursors.Cross; DoubleBuffered = true; KeyPreview = true; ShowInTaskbar = false; KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) DialogResult = DialogResult.Cancel; }; }
+    public RegionPicker() { FormBorderStyle = FormBorderStyle.None; Bounds = SystemInformation.VirtualScreen; BackColor = Color.Black; Opacity = .4; TopMost = true; Cursor = Cursors.Cross; DoubleBuffered = true; KeyPreview = true; ShowInTaskbar = false; KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) DialogResult = DialogResult.Cancel; }; }
     protected override void OnMouseDown(MouseEventArgs e) { origin = e.Location; dragging = true; }
     /// <summary>
     /// Normalised so dragging in any direction gives a positive size.
@@ -59,5 +59,5 @@ internal sealed class RegionPicker : Form
     /// </summary>
     protected override void OnMouseUp(MouseEventArgs e) { dragging = false; if (selection.Width < 100 || selection.Height < 25) return; if (selection.Width > 2000 || selection.Height > 1000) { MessageBox.Show("فقط محدودهٔ چت را انتخاب کنید؛ حداکثر اندازه ۲۰۰۰ در ۱۰۰۰ پیکسل است."); return; } SelectedRegion = new Rectangle(PointToScreen(selection.Location), selection.Size); DialogResult = DialogResult.OK; }
     protected override void OnPaint(PaintEventArgs e)
-    { base.OnPaint(e); using var pen = new System.Drawing.Pen(System.Drawing.Color.Cyan, 3); e.Graphics.DrawRectangle(pen, selection); using var f = Ui.Font(10); e.Graphics.DrawString("با ماوس دور پیام\u200Cهای چت کادر بکشید. برای لغو، Esc را بزنید.", f, System.Drawing.Brushes.White, 30, 30); }
+    { base.OnPaint(e); using var pen = new Pen(Color.Cyan, 3); e.Graphics.DrawRectangle(pen, selection); using var f = Ui.Font(10); e.Graphics.DrawString("با ماوس دور پیام\u200Cهای چت کادر بکشید. برای لغو، Esc را بزنید.", f, Brushes.White, 30, 30); }
 }

@@ -15,7 +15,7 @@ internal class Launcher
         try
         {
             string version;
-            using (System.IO.Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
+            using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
             using (SHA256 sha = SHA256.Create())
             {
                 // The folder name is the first 16 hex digits of the bundle's SHA-256, so a changed
